@@ -472,6 +472,12 @@ namespace CylaTra.AxeClues
         }
 
         /// <summary>
+        /// Terrain below this height in units is under water; BroadWaterLength and LandReachability
+        /// both read it. Example: a generator height of 0.15 is 30 units, under water.
+        /// </summary>
+        internal const float WaterLevel = 30.3f;
+
+        /// <summary>
         /// Returns the longest continuous stretch of the straight line whose terrain height is
         /// below WaterLevel, sampling about every 8 units. Generator heights are multiplied by 200
         /// before the comparison. Example: a 100-unit line gives 13 segments of about 7.7 units and
@@ -480,7 +486,6 @@ namespace CylaTra.AxeClues
         /// </summary>
         static float BroadWaterLength(Vector3 from, Vector3 to)
         {
-            const float WaterLevel = 30.3f;
             if (WorldGenerator.instance == null) return 0f;
             float distance = HorizontalDistance(from, to);
             int samples = Mathf.Max(1, Mathf.CeilToInt(distance / 8f));
