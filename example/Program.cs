@@ -8,7 +8,6 @@ using System;
 using System.IO;
 using System.Linq;
 using BepInEx;
-using CylaTra.AxeClues;
 using UnityEngine;
 
 namespace CylaTra.AxeClues.Example
@@ -60,7 +59,7 @@ namespace CylaTra.AxeClues.Example
             Run(22f);
 
             Console.WriteLine("\n== The journal");
-            foreach (var text in player.KnownTexts) Console.WriteLine("[" + Localization.instance.Localize(text.Key) + "]\n" + Localization.instance.Localize(text.Value));
+            Console.WriteLine(Localization.instance.Localize(player.KnownTexts["$ixtavo_axe_notes"]));
         }
 
         /// <summary>
