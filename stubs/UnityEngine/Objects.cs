@@ -38,7 +38,7 @@ namespace UnityEngine
 
         /// <summary>
         /// Live components of T on active game objects. Example: an inactive chest's game object is
-        /// skipped, an enabled one is found.
+        /// skipped, an active one is found.
         /// </summary>
         public static T[] FindObjectsByType<T>(FindObjectsSortMode sortMode) where T : Object
         {
