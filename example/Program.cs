@@ -71,8 +71,9 @@ namespace CylaTra.AxeClues.Example
             for (int frame = 1; frame <= seconds * 2; frame++)
             {
                 PlayerLoop.Frame(.5f);
+                if (frame % 4 != 0) continue;
                 LineRenderer arrow = UnityEngine.Object.FindObjectsByType<LineRenderer>(FindObjectsSortMode.None).FirstOrDefault();
-                if (arrow != null && frame % 4 == 0)
+                if (arrow != null)
                 {
                     Vector3 tip = arrow.GetPosition(1);
                     Console.WriteLine("t=" + Time.time + " arrow tip (" + Math.Round(tip.x, 1) + ", " + Math.Round(tip.y, 2) + ", " + Math.Round(tip.z, 1) + ")");
