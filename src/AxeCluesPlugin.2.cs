@@ -307,7 +307,7 @@ namespace CylaTra.AxeClues
 			{
 				float amount = index / (float)samples;
 				float x = Mathf.Lerp(from.x, to.x, amount), z = Mathf.Lerp(from.z, to.z, amount);
-				if (WorldGenerator.instance.GetHeight(x, z) * 200.0f < 30.3f)
+				if (WorldGenerator.instance.GetHeight(x, z) < 30.3f)
 				{
 					current += distance / samples;
 					longest = Mathf.Max(longest, current);

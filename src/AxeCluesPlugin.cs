@@ -473,14 +473,14 @@ namespace CylaTra.AxeClues
 
         /// <summary>
         /// Terrain below this height in units is under water; BroadWaterLength and LandReachability
-        /// both read it. Example: a generator height of 0.15 is 30 units, under water.
+        /// both read it. Example: terrain at 30 units is under water.
         /// </summary>
         internal const float WaterLevel = 30.3f;
 
         /// <summary>
         /// Returns the longest continuous stretch of the straight line whose terrain height is
-        /// below WaterLevel, sampling about every 8 units. Generator heights are multiplied by 200
-        /// before the comparison. Example: a 100-unit line gives 13 segments of about 7.7 units and
+        /// below WaterLevel, sampling about every 8 units.
+        /// Example: a 100-unit line gives 13 segments of about 7.7 units and
         /// tests the 12 interior points, so three low points in a row count as about 23 units. The
         /// endpoints are never tested, and a zero-length line or a missing generator returns 0.
         /// </summary>
@@ -494,7 +494,7 @@ namespace CylaTra.AxeClues
             for (int i = 1; i < samples; i++)
             {
                 float t = i / (float)samples;
-                float height = WorldGenerator.instance.GetHeight(Mathf.Lerp(from.x, to.x, t), Mathf.Lerp(from.z, to.z, t)) * 200f;
+                float height = WorldGenerator.instance.GetHeight(Mathf.Lerp(from.x, to.x, t), Mathf.Lerp(from.z, to.z, t));
                 if (height < WaterLevel) { run += lengthEach; best = Mathf.Max(best, run); }
                 else run = 0f;
             }

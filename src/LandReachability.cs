@@ -53,7 +53,7 @@ namespace CylaTra.AxeClues
         {
             if (x < 0 || z < 0 || x >= cells || z >= cells || seen[z * cells + x]) return;
             seen[z * cells + x] = true;
-            if (WorldGenerator.instance.GetHeight(corner.x + (x + .5f) * CellSize, corner.z + (z + .5f) * CellSize) * 200f < AxeCluesPlugin.WaterLevel) return;
+            if (WorldGenerator.instance.GetHeight(corner.x + (x + .5f) * CellSize, corner.z + (z + .5f) * CellSize) < AxeCluesPlugin.WaterLevel) return;
             reached[z * cells + x] = true; open.Enqueue(z * cells + x);
         }
 

@@ -73,8 +73,8 @@ public class WorldGenerator
     public Func<float, float, Heightmap.Biome> m_biome = (x, z) => Heightmap.Biome.Meadows;
 
     public Heightmap.Biome GetBiome(Vector3 point) { return m_biome(point.x, point.z); }
-    /// <summary>The height in the generator's scale, a 200th of a unit. Example: 40 units give 0.2.</summary>
-    public float GetHeight(float wx, float wy) { return m_terrain(wx, wy) / 200f; }
+    /// <summary>The terrain's height in units. Example: a flat terrain at 40 gives 40.</summary>
+    public float GetHeight(float wx, float wy) { return m_terrain(wx, wy); }
 }
 
 /// <summary>
