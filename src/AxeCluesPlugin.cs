@@ -267,11 +267,11 @@ namespace CylaTra.AxeClues
             uid = 0; section = null;
             if (!definition.Section.StartsWith("World ", StringComparison.Ordinal)) return false;
             string rest = definition.Section.Substring("World ".Length);
-            bool weak = rest.EndsWith(" rune scratches", StringComparison.Ordinal);
-            if (weak) rest = rest.Substring(0, rest.Length - " rune scratches".Length);
+            bool runeSection = rest.EndsWith(" rune scratches", StringComparison.Ordinal);
+            if (runeSection) rest = rest.Substring(0, rest.Length - " rune scratches".Length);
             if (!long.TryParse(rest, NumberStyles.Integer, CultureInfo.InvariantCulture, out uid)) return false;
-            if (weak && definition.Key.StartsWith("rune:", StringComparison.Ordinal)) section = "Rune scratches";
-            else if (!weak && (definition.Key == "Checked sites" || definition.Key == "Read chest notes")) section = "Progress";
+            if (runeSection && definition.Key.StartsWith("rune:", StringComparison.Ordinal)) section = "Rune scratches";
+            else if (!runeSection && (definition.Key == "Checked sites" || definition.Key == "Read chest notes")) section = "Progress";
             return section != null;
         }
 
