@@ -917,8 +917,8 @@ namespace CylaTra.AxeClues
             // The topic may be held either as the raw key or as its localized text, so both forms
             // are accepted.
             if (topic != JournalKey && topic != ClueLocalization.Text(JournalKey)) return;
-            Dictionary<string, string> texts2 = KnownTexts?.GetValue(Player.m_localPlayer) as Dictionary<string, string>;
-            if (texts2 == null || !texts2.ContainsKey(JournalKey)) return;
+            Dictionary<string, string> known = KnownTexts?.GetValue(Player.m_localPlayer) as Dictionary<string, string>;
+            if (known == null || !known.ContainsKey(JournalKey)) return;
             if (guiButton == null)
             {
                 Type type = Type.GetType("UnityEngine.GUI, UnityEngine.IMGUIModule");
@@ -929,7 +929,7 @@ namespace CylaTra.AxeClues
             // closer than 10 pixels (330 − 320) to the right edge.
             Rect buttonRect = new Rect(Mathf.Min(Screen.width * .72f, Screen.width - 330f), Screen.height * .84f, 320f, 36f);
             if (!(bool)guiButton.Invoke(null, new object[] { buttonRect, ClueLocalization.Text(ClueLocalization.Key("clear")) })) return;
-            texts2.Remove(JournalKey); SetupTexts?.Invoke(dialog, new object[]{Player.m_localPlayer});
+            known.Remove(JournalKey); SetupTexts?.Invoke(dialog, new object[]{Player.m_localPlayer});
             Player.m_localPlayer.Message(MessageHud.MessageType.Center, ClueLocalization.Text(ClueLocalization.Key("cleared")));
         }
 
