@@ -681,8 +681,8 @@ namespace CylaTra.AxeClues
         /// </summary>
         void MarkNearbyRuins(Vector3 point)
         {
-            bool changed = false; string[] prefabs = { "WoodHouse2", "WoodHouse6" };
-            foreach (string prefab in prefabs)
+            bool changed = false;
+            foreach (string prefab in new[] { "WoodHouse2", "WoodHouse6" })
             {
                 locations.Clear(); ZoneSystem.instance.FindLocations(prefab, ref locations);
                 foreach (ZoneSystem.LocationInstance location in locations)
