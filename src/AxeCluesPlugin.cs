@@ -15,7 +15,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Reflection;
 using System.Text;
 using BepInEx;
@@ -454,7 +453,7 @@ namespace CylaTra.AxeClues
                 : null;
             if (!hasMysterious) AddLine(false, origin, lines, targets, land);
             if (!hasCurious) AddLine(true, origin, lines, targets, land);
-            return lines.Count == 0 ? null : string.Join("\n", lines.ToArray());
+            return lines.Count == 0 ? null : string.Join("\n", lines);
         }
 
         void AddLine(bool curious, Vector3 origin, List<string> lines, List<Candidate> targets, LandReachability land)
@@ -589,7 +588,7 @@ namespace CylaTra.AxeClues
         /// </summary>
         static string EncodeRune(string clue, List<Candidate> targets)
         {
-            List<string> parts = new List<string> { Convert.ToBase64String(Encoding.UTF8.GetBytes(clue)) }; foreach (Candidate c in targets) parts.Add(c.Head + "," + c.Position.x.ToString("R", CultureInfo.InvariantCulture) + "," + c.Position.z.ToString("R", CultureInfo.InvariantCulture)); return string.Join("|", parts.ToArray());
+            List<string> parts = new List<string> { Convert.ToBase64String(Encoding.UTF8.GetBytes(clue)) }; foreach (Candidate c in targets) parts.Add(c.Head + "," + c.Position.x.ToString("R", CultureInfo.InvariantCulture) + "," + c.Position.z.ToString("R", CultureInfo.InvariantCulture)); return string.Join("|", parts);
         }
 
         /// <summary>
@@ -637,7 +636,7 @@ namespace CylaTra.AxeClues
             List<Candidate> targets;
             string clue = plugin.ComposeClue(point, out targets);
             if (string.IsNullOrEmpty(clue)) return;
-            plugin.readLids.Add(source); plugin.readWorldLids.Value = string.Join(";", plugin.readLids.ToArray()); plugin.worldConfig.Save();
+            plugin.readLids.Add(source); plugin.readWorldLids.Value = string.Join(";", plugin.readLids); plugin.worldConfig.Save();
             plugin.QueueTrail(targets, true);
             // The centre message wraps the localized heading and clue in a colour tag; AppendNote
             // adds the same clue to the journal separately.
@@ -722,7 +721,7 @@ namespace CylaTra.AxeClues
 
         void SaveChecked()
         {
-            checkedWorldSites.Value = string.Join(";", checkedSites.ToArray());
+            checkedWorldSites.Value = string.Join(";", checkedSites);
             worldConfig.Save();
         }
 
