@@ -408,19 +408,19 @@ namespace CylaTra.AxeClues
 			try
 			{
 				object text = AccessTools.Field(typeof(TextViewer), "m_text")?.GetValue(viewer);
-				object runeField = AccessTools.Field(typeof(TextViewer), "m_runeText")?.GetValue(viewer);
+				object rune = AccessTools.Field(typeof(TextViewer), "m_runeText")?.GetValue(viewer);
 				object plainFont = text?.GetType().GetProperty("font")?.GetValue(text);
 				UnityEngine.Object plainFontAsset = plainFont as UnityEngine.Object;
-				if (runeField == null || plainFontAsset == null) return;
+				if (rune == null || plainFontAsset == null) return;
 				Type materialManager = text.GetType().Assembly.GetType("TMPro.MaterialReferenceManager");
 				MethodInfo addFontAsset = AccessTools.Method(materialManager, "AddFontAsset");
 				addFontAsset?.Invoke(null, new[] { plainFont });
-				PropertyInfo runeProperty = runeField.GetType().GetProperty("text");
-				string runeContent = runeProperty?.GetValue(runeField) as string;
+				PropertyInfo runeProperty = rune.GetType().GetProperty("text");
+				string runeContent = runeProperty?.GetValue(rune) as string;
 				if (runeContent == null) return;
 				int start = runeContent.IndexOf("<size=75%>Scratches beneath the old words:", StringComparison.Ordinal);
 				if (start < 0) return;
-				runeProperty.SetValue(runeField, runeContent.Substring(0, start) + "<font=\"" + plainFontAsset.name + "\">" + runeContent.Substring(start).Replace("</size>", "</size></font>"));
+				runeProperty.SetValue(rune, runeContent.Substring(0, start) + "<font=\"" + plainFontAsset.name + "\">" + runeContent.Substring(start).Replace("</size>", "</size></font>"));
 			}
 			catch (Exception exception)
 			{
@@ -560,9 +560,9 @@ namespace CylaTra.AxeClues
 			if (arrowMaterial == null) arrowMaterial = new Material(shader);
 			for (int index = 0; index < arrows.Length; index++)
 			{
-				GameObject object3d = new GameObject("Axe clue fleeting trail");
-				object3d.layer = 2;
-				LineRenderer line = object3d.AddComponent<LineRenderer>();
+				GameObject go = new GameObject("Axe clue fleeting trail");
+				go.layer = 2;
+				LineRenderer line = go.AddComponent<LineRenderer>();
 				line.sharedMaterial = arrowMaterial;
 				line.useWorldSpace = true;
 				line.positionCount = 3;
