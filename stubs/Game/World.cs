@@ -74,7 +74,7 @@ public class WorldGenerator
 
     public Heightmap.Biome GetBiome(Vector3 point) { return m_biome(point.x, point.z); }
     /// <summary>The terrain's height in units. Example: a flat terrain at 40 gives 40.</summary>
-    public float GetHeight(float wx, float wy) { return m_terrain(wx, wy); }
+    public float GetHeight(float x, float z) { return m_terrain(x, z); }
 }
 
 /// <summary>
