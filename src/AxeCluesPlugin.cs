@@ -19,7 +19,6 @@ using System.Reflection;
 using System.Text;
 using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using HarmonyLib;
 using UnityEngine;
 

@@ -7,7 +7,6 @@
  */
 using System;
 using System.Text.RegularExpressions;
-using BepInEx.Configuration;
 using HarmonyLib;
 using UnityEngine;
 
